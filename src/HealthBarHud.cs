@@ -11,7 +11,6 @@ using System;
 using BepInEx.Logging;
 using Enemies;
 using GameData;
-using Gear;
 using UnityEngine;
 
 namespace SelroTra.GTFOEnemyHealthBar
@@ -94,6 +93,9 @@ namespace SelroTra.GTFOEnemyHealthBar
         private bool _labelNumbered;
 
         private bool _visible = true;
+
+        // Il2CppInterop creates an injected component through this constructor.
+        public HealthBarHud(IntPtr ptr) : base(ptr) { }
 
         private void Update()
         {
