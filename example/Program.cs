@@ -20,7 +20,8 @@ for (string line; (line = Console.ReadLine()) != null;) host.Run(line);
 ///   player X Y Z DX DY DZ               local player's eye and where the camera looks
 ///   noplayer                            no local player
 ///   enemy KEY ID RAW X Y Z HEALTH MAX [HEAD]  enemy with data-block id and raw name, standing at
-///                                       X Y Z; with HEAD a head limb that high, else a 1.8 m body
+///                                       X Y Z; with HEAD a body that high and a head limb on
+///                                       top, else a 1.8 m body
 ///   wall X Y Z SX SY SZ                 a blocking box centred at X Y Z
 ///   damage KEY AMOUNT | kill KEY        hurt or kill an enemy
 ///   press KEY                           a key (KeyCode name) pressed in the next frame
@@ -103,8 +104,9 @@ public sealed class Host
         body.AddComponent<Renderer>().bounds = new Bounds(body.transform.position + collider.center, collider.size);
         if (a.Length > 9)
         {
-            var head = new GameObject("Head");
+            var head = new GameObject("Head") { layer = LayerManager.LAYER_ENEMY_DAMAGABLE };
             head.transform.parent = body.transform;
+            head.AddComponent<SphereCollider>().radius = 0.2f;
             head.transform.position = body.transform.position + new Vector3(0f, height, 0f);
             enemy.m_headLimb = head.AddComponent<Dam_EnemyDamageLimb>();
         }

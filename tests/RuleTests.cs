@@ -108,6 +108,15 @@ public sealed class RuleTests : Harness
     }
 
     [Fact]
+    public void FocusTracker_resolves_a_head_limb_collider_to_its_enemy()
+    {
+        Start("player 0 2.3 0  0 0 1", "enemy a 30 Striker_Bullrush 0 0 10 120 120 2.2");
+        FocusTracker.Update(60f);
+        Assert.Equal("enemy", FocusTracker.Reason);
+        Assert.Equal(10f - MathF.Sqrt(0.03f), FocusTracker.Distance, 3);
+    }
+
+    [Fact]
     public void FocusTracker_needs_a_local_owner_and_a_live_enemy_in_range()
     {
         Start("noplayer");
