@@ -30,7 +30,7 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T>
     {
         internal ConfigEntry(T value) { Value = value; }
-        public T Value { get; set; }
+        public T Value { get; internal set; }
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly Dictionary<string, string> _read = new();
-        private readonly List<(string Section, string Key, string Description, string Default, Func<string> Value)> _bound = new();
+        private readonly List<(string Section, string Key, string Description, string Default, string Value)> _bound = new();
 
         public ConfigFile(string path)
         {
@@ -65,8 +65,7 @@ namespace BepInEx.Configuration
             if (_read.TryGetValue(section + "." + key, out string text))
                 try { entry.Value = (T)(typeof(T).IsEnum ? Enum.Parse(typeof(T), text, true) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
                 catch (Exception) { }
-            _bound.RemoveAll(b => b.Section == section && b.Key == key);
-            _bound.Add((section, key, description, Format(defaultValue), () => Format(entry.Value)));
+            _bound.Add((section, key, description, Format(defaultValue), Format(entry.Value)));
             Save();
             return entry;
         }
@@ -80,7 +79,7 @@ namespace BepInEx.Configuration
             {
                 text.Append('[').Append(section.Key).AppendLine("]");
                 foreach (var b in section)
-                    text.AppendLine().AppendLine("## " + b.Description).AppendLine("# Default value: " + b.Default).AppendLine(b.Key + " = " + b.Value());
+                    text.AppendLine().AppendLine("## " + b.Description).AppendLine("# Default value: " + b.Default).AppendLine(b.Key + " = " + b.Value);
                 text.AppendLine();
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
