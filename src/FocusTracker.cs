@@ -382,8 +382,8 @@ internal static class FocusTracker
     private static bool _boundsValid;
 
     /// <summary>
-    /// Highest world point among the enemy's enabled renderers, or 0 when none
-    /// reports one. Cached per enemy instance and refreshed on a slow clock.
+    /// Highest world point among the enemy's enabled renderers, or negative
+    /// infinity when none reports one. Cached per enemy instance and refreshed on a slow clock.
     /// </summary>
     private static float TopY(Enemies.EnemyAgent enemy)
     {
@@ -399,11 +399,11 @@ internal static class FocusTracker
         if (id == _boundsId && _boundsValid && (now - _boundsAt) < BoundsRefreshSeconds) return _boundsTopY;
 
         // The key and time are stored before measuring, so a failed measurement is also cached, as
-        // 0, until the interval passes.
+        // negative infinity, until the interval passes.
         _boundsId = id;
         _boundsAt = now;
         _boundsValid = false;
-        _boundsTopY = 0f;
+        _boundsTopY = float.NegativeInfinity;
 
         float top = float.NegativeInfinity;
         try
@@ -423,9 +423,9 @@ internal static class FocusTracker
         }
         catch { top = float.NegativeInfinity; }
 
-        // When no enabled renderer reports a finite top, 0 is cached; TryGetHeadWorld uses 0 only
-        // if it falls within its range and above the level.
-        if (top == float.NegativeInfinity) { _boundsTopY = 0f; _boundsValid = true; return 0f; }
+        // When no enabled renderer reports a finite top, negative infinity is cached; it lies below
+        // TryGetHeadWorld's range, so the level stands.
+        if (top == float.NegativeInfinity) { _boundsTopY = top; _boundsValid = true; return top; }
         _boundsTopY = top;
         _boundsValid = true;
         return top;

@@ -152,5 +152,10 @@ public sealed class RuleTests : Harness
         Run("frames 30");
         Assert.True(FocusTracker.TryGetHeadWorld(enemy, 0f, out Vector3 body));
         Assert.Equal(1.6f + 0.12f, body.y, 3);
+
+        enemy.transform.position = new Vector3(0f, -3f, 10f);   // below world height zero, no renderer top
+        Run("frames 30");
+        Assert.True(FocusTracker.TryGetHeadWorld(enemy, 0f, out Vector3 low));
+        Assert.Equal(-3f + 1.6f + 0.12f, low.y, 3);
     }
 }
