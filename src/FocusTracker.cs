@@ -425,7 +425,6 @@ internal static class FocusTracker
 
         // When no enabled renderer reports a finite top, negative infinity is cached; it lies below
         // TryGetHeadWorld's range, so the level stands.
-        if (top == float.NegativeInfinity) { _boundsTopY = top; _boundsValid = true; return top; }
         _boundsTopY = top;
         _boundsValid = true;
         return top;
