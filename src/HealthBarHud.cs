@@ -141,7 +141,7 @@ namespace SelroTra.GTFOEnemyHealthBar
                     // at 0. After that it grows by dt until it passes the cap. _hasAnchor is left
                     // set so OnGUI can keep the last position.
                     if (_haveTarget) { _haveTarget = false; _lostFor = 0f; }
-                    else if (_lostFor < 0.35000002f) _lostFor += dt;
+                    else if (_lostFor < BarPolicy.DroppedLostSeconds) _lostFor += dt;
                     return;
                 }
 
@@ -241,23 +241,23 @@ namespace SelroTra.GTFOEnemyHealthBar
                 float ring = Mathf.Max(1f, Mathf.Round(barHeight * 0.36f));
                 // For barHeight 5, ring = round(1.8) = 2, so the outline is 4 px wider and taller
                 // than the bar. The same ring sets the tick width.
-                Fill(new Rect(bar.x - ring, bar.y - ring, bar.width + ring * 2f, bar.height + ring * 2f), new Color(Shadow.r, Shadow.g, Shadow.b, 0.45f * opacity));
-                Fill(bar, new Color(Track.r, Track.g, Track.b, 0.28f * opacity));
+                Fill(new Rect(bar.x - ring, bar.y - ring, bar.width + ring * 2f, bar.height + ring * 2f), new Color(Shadow.r, Shadow.g, Shadow.b, BarPolicy.BorderAlpha * opacity));
+                Fill(bar, new Color(Track.r, Track.g, Track.b, BarPolicy.TrackAlpha * opacity));
 
                 if (ghost > fill)
-                    Fill(new Rect(bar.x, bar.y, bar.width * ghost, bar.height), new Color(Ghost.r, Ghost.g, Ghost.b, 0.22f * opacity));
+                    Fill(new Rect(bar.x, bar.y, bar.width * ghost, bar.height), new Color(Ghost.r, Ghost.g, Ghost.b, BarPolicy.GhostAlpha * opacity));
 
                 if (fill > 0f)
-                    Fill(new Rect(bar.x, bar.y, bar.width * fill, bar.height), new Color(Ink.r, Ink.g, Ink.b, 0.90f * opacity));
+                    Fill(new Rect(bar.x, bar.y, bar.width * fill, bar.height), new Color(Ink.r, Ink.g, Ink.b, BarPolicy.FillAlpha * opacity));
 
                 // Quarter ticks in the shadow colour, drawn last over the fill so they stay visible
                 // through it. Interior only.
-                for (int index = 1; index < 4; index++)
+                for (int index = 1; index < BarPolicy.Segments; index++)
                 {
                     // A negative fraction from TickFraction skips that tick.
-                    float frac = BarPolicy.TickFraction(index, 4);
+                    float frac = BarPolicy.TickFraction(index, BarPolicy.Segments);
                     if (frac < 0f) continue;
-                    Fill(new Rect(bar.x + bar.width * frac, bar.y, ring, bar.height), new Color(Shadow.r, Shadow.g, Shadow.b, 0.35f * opacity));
+                    Fill(new Rect(bar.x + bar.width * frac, bar.y, ring, bar.height), new Color(Shadow.r, Shadow.g, Shadow.b, BarPolicy.TickAlpha * opacity));
                 }
 
                 DrawLabel(bar, width, height, opacity);
