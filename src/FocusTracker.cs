@@ -49,7 +49,7 @@ internal static class FocusTracker
 
     /// <summary>Reused raycast result buffer.</summary>
     private static readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.RaycastHit> Hits
-        = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.RaycastHit>(48);
+        = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.RaycastHit>(RayBufferSize);
 
     /// <summary>
     /// Why the last update did or did not produce a target.
