@@ -129,7 +129,7 @@ internal static class BarPolicy
         // ceiling is applied.
         float value = Clamp(configured, MinBarWidth, MaxBarWidth, DefaultBarWidth) * ResolutionScale(screenHeight);
         // Hard ceiling: the bar never spans more than 90% of the screen width.
-        float ceiling = screenWidth > 0 ? screenWidth * FillAlpha : value;
+        float ceiling = screenWidth > 0 ? screenWidth * 0.9f : value;
         // With a zero or negative screen width the ceiling equals the value itself, so nothing is
         // capped.
         if (value > ceiling) value = ceiling;
